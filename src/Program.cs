@@ -23,6 +23,7 @@ namespace MusicNowPlaying
         private static string? _lastAlbumArtBase64 = null;
         private static bool _lastIsPlaying = false;
         private static string _currentSongInfo = "No music playing";
+        private static string _lastMessage = "{}"; // the last widget message broadcast, sent to each new client
         private static GlobalSystemMediaTransportControlsSessionManager? _sessionManager;
         private static NotifyIcon? _trayIcon;
         private static HttpListener? _httpListener;
@@ -961,7 +962,7 @@ namespace MusicNowPlaying
                 if (broadcasterId == null) return false;
 
                 string url = $"https://api.twitch.tv/helix/channel_points/custom_rewards/redemptions?broadcaster_id={broadcasterId}&reward_id={effectiveRewardId}&id={redemptionId}";
-                using var request = new HttpRequestMessage(HttpMethod.Patch, url);
+                using var request = new HttpRequestMessage(new HttpMethod("PATCH"), url);
                 request.Headers.Add("Client-Id", creds.ClientId);
                 request.Headers.Add("Authorization", "Bearer " + accessToken);
                 var body = new { status = "CANCELED" };
@@ -1433,6 +1434,7 @@ namespace MusicNowPlaying
                     _lastIsPlaying = false;
                     _currentSongInfo = "No music playing";
                     UpdateTrayTooltip($"Pulse Tunes (Port {_currentPort}) - No active session");
+                    _lastMessage = "{}";
                     BroadcastToAll("{}");  // clear the widget
                 }
             }
@@ -1575,6 +1577,7 @@ namespace MusicNowPlaying
                     isPlaying,
                     albumArt = albumArtBase64
                 });
+                _lastMessage = messageSnapshot;
             }
 
             // Sending and the tooltip update happen outside the lock, so slow sockets never hold
@@ -1738,6 +1741,9 @@ namespace MusicNowPlaying
             }
             else
             {
+                // BroadcastTrackInfo drops an unchanged track, so the new client gets the last
+                // message itself; ForceSendUpdate then catches a change it has not seen yet.
+                await SendToClientAsync(client, Encoding.UTF8.GetBytes(_lastMessage)).ConfigureAwait(false);
                 ForceSendUpdate();
             }
 

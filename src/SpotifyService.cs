@@ -28,7 +28,7 @@ namespace MusicNowPlaying
         /// minutes or on cancellation, or on a missing code, a state mismatch or a failed token
         /// response.
         /// </summary>
-        public static async Task<string?> AuthorizeAsync(string clientId, int port, CancellationToken ct)
+        public static async Task<string?> AuthorizeAsync(string clientId, int port, CancellationToken ct = default)
         {
             // The token exchange below must send this exact redirect URI again. It also has to
             // match what is registered for the client id.

@@ -23,7 +23,7 @@ namespace MusicNowPlaying
         /// Listens on localhost:<paramref name="port"/> first, only then opens the browser.
         /// </summary>
         public static async Task<(string? RefreshToken, string? Error)> AuthorizeAsync(
-            string clientId, string clientSecret, int port, CancellationToken ct)
+            string clientId, string clientSecret, int port, CancellationToken ct = default)
         {
             string redirectUri = $"http://localhost:{port}/callback";
             // Random per attempt; the callback must echo it, tying the code to this request.

@@ -106,7 +106,7 @@ namespace MusicNowPlaying
                 await tcp.ConnectAsync(Host, Port, attemptCts.Token).ConfigureAwait(false);
 
                 ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false);
-                await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = Host }, attemptCts.Token)
+                await ssl.AuthenticateAsClientAsync(Host).WaitAsync(attemptCts.Token)
                          .ConfigureAwait(false);
 
                 reader = new StreamReader(ssl, Encoding.UTF8);

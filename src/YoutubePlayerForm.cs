@@ -117,7 +117,9 @@ namespace MusicNowPlaying
             var fallbackInfo = new Label { Text = "When the queue is empty, play a YouTube playlist.", Location = new Point(12, 22), Size = new Size(450, 18), Font = new Font("Segoe UI", 8.5f, FontStyle.Regular), ForeColor = Color.FromArgb(160, 160, 160) };
 
             _playlistBox = new TextBox { Location = new Point(12, 46), Width = 340, Height = 28, BackColor = Color.FromArgb(30, 30, 40), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 10f) };
+#if NETCOREAPP
             _playlistBox.PlaceholderText = "https://www.youtube.com/playlist?list=...";
+#endif
             // The cached ids belong to the old URL, so they are dropped. The next fallback
             // resolves the new one.
             _playlistBox.TextChanged += (s, e) => { _fallbackIds.Clear(); _fallbackIndex = 0; UpdateFallbackStatus(refreshing: false); OnFallbackConfigChanged?.Invoke(); };
