@@ -482,7 +482,9 @@ namespace MusicNowPlaying
             // Stored before the window handle and events are set up, so a re-entrant call sees a
             // player and returns.
             _youtubePlayer = player;
-            player.CreateControl(); // create the window handle now, not on first use
+            // The handle is made now, on this thread, so calls and track ends from other threads are
+            // posted here even while the player stays hidden (CreateControl skips a hidden form).
+            _ = player.Handle;
 
             // Player events can arrive off the UI thread; the broadcast path only uses locks and
             // fire-and-forget sends.
