@@ -1,0 +1,165 @@
+/* Stand-in for Windows' ShellExecute of a URL (shell32), i.e. Process.Start(url) with
+ * UseShellExecute = true, which on Windows opens the URL in the default browser.
+ *
+ * Why: Mono 6.8 cannot shell-execute a URL. It treats the URL as a program name, looks it up as
+ * a file under the current directory and every PATH directory ("<dir>/https://host/..."),
+ * with access(), stat() and lstat(), and on success fork()s and execve()s it; it also tries
+ * xdg-open, but never gets to run it, so Process.Start throws "Cannot find the specified file".
+ *
+ * This LD_PRELOAD library answers those lookups for a path in which "http://" or "https://"
+ * follows an absolute directory prefix as "an executable file", and turns the exec of such a
+ * path into "$BROWSER <url>" (the URL passed intact as one argument). Everything else, including
+ * a bare URL with no directory prefix, goes to the real libc function.
+ * Built and preloaded (into the program's Mono processes only) by stubs/env.
+ */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <stdarg.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <unistd.h>
+
+/* The URL inside "<absolute dir>/http(s)://...", or NULL. */
+static const char *url_in_path(const char *p)
+{
+    if (!p || p[0] != '/')
+        return NULL;
+    const char *sep = strstr(p, "://");
+    if (!sep)
+        return NULL;
+    const char *u;
+    if (sep - p >= 5 && strncmp(sep - 5, "https", 5) == 0)
+        u = sep - 5;
+    else if (sep - p >= 4 && strncmp(sep - 4, "http", 4) == 0)
+        u = sep - 4;
+    else
+        return NULL;
+    if (u == p || u[-1] != '/')
+        return NULL;
+    return u;
+}
+
+#define REAL(name) static __typeof__(name) *real; if (!real) real = dlsym(RTLD_NEXT, #name)
+
+static void fake_stat(struct stat *st)
+{
+    memset(st, 0, sizeof *st);
+    st->st_mode = S_IFREG | 0755;
+    st->st_nlink = 1;
+    st->st_uid = getuid();
+    st->st_gid = getgid();
+    st->st_blksize = 4096;
+}
+
+int access(const char *path, int mode)
+{
+    REAL(access);
+    if (url_in_path(path))
+        return 0;
+    return real(path, mode);
+}
+
+int euidaccess(const char *path, int mode)
+{
+    REAL(euidaccess);
+    if (url_in_path(path))
+        return 0;
+    return real(path, mode);
+}
+
+int faccessat(int dirfd, const char *path, int mode, int flags)
+{
+    REAL(faccessat);
+    if (url_in_path(path))
+        return 0;
+    return real(dirfd, path, mode, flags);
+}
+
+int stat(const char *path, struct stat *st)
+{
+    REAL(stat);
+    if (url_in_path(path)) { fake_stat(st); return 0; }
+    return real(path, st);
+}
+
+int lstat(const char *path, struct stat *st)
+{
+    REAL(lstat);
+    if (url_in_path(path)) { fake_stat(st); return 0; }
+    return real(path, st);
+}
+
+int stat64(const char *path, struct stat64 *st)
+{
+    REAL(stat64);
+    if (url_in_path(path)) { fake_stat((struct stat *)st); return 0; }
+    return real(path, st);
+}
+
+int lstat64(const char *path, struct stat64 *st)
+{
+    REAL(lstat64);
+    if (url_in_path(path)) { fake_stat((struct stat *)st); return 0; }
+    return real(path, st);
+}
+
+/* glibc < 2.33 style entry points, for binaries built against an older glibc. */
+int __xstat(int ver, const char *path, struct stat *st)
+{
+    REAL(__xstat);
+    if (url_in_path(path)) { fake_stat(st); return 0; }
+    return real(ver, path, st);
+}
+
+int __lxstat(int ver, const char *path, struct stat *st)
+{
+    REAL(__lxstat);
+    if (url_in_path(path)) { fake_stat(st); return 0; }
+    return real(ver, path, st);
+}
+
+/* exec of "<dir>/https://..." → execve($BROWSER, [$BROWSER, url], envp) */
+static int open_url(const char *url, char *const envp[])
+{
+    static int (*real_execve)(const char *, char *const[], char *const[]);
+    if (!real_execve)
+        real_execve = dlsym(RTLD_NEXT, "execve");
+    const char *browser = getenv("BROWSER");
+    if (!browser || !*browser) {
+        fprintf(stderr, "shell32 stand-in: BROWSER is not set, cannot open %s\n", url);
+        errno = ENOENT;
+        return -1;
+    }
+    char *argv[] = { (char *)browser, (char *)url, NULL };
+    return real_execve(browser, argv, envp);
+}
+
+int execve(const char *path, char *const argv[], char *const envp[])
+{
+    REAL(execve);
+    const char *url = url_in_path(path);
+    if (url)
+        return open_url(url, envp);
+    return real(path, argv, envp);
+}
+
+int execv(const char *path, char *const argv[])
+{
+    REAL(execv);
+    const char *url = url_in_path(path);
+    if (url)
+        return open_url(url, environ);
+    return real(path, argv);
+}
+
+int execvp(const char *file, char *const argv[])
+{
+    REAL(execvp);
+    const char *url = url_in_path(file);
+    if (url)
+        return open_url(url, environ);
+    return real(file, argv);
+}
