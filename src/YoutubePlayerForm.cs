@@ -248,6 +248,9 @@ namespace MusicNowPlaying
 
         private async Task PlayQueueItemAsync(QueueItem item, bool isFallback)
         {
+            // A track played after Shutdown (the backend was switched away and back) revives the
+            // player, so the end of this track advances the queue again.
+            _isShuttingDown = false;
             _current = item; _currentIsFallback = isFallback;
             _nowPlayingLabel.Text = $"▶ {item.Title}\n{item.Artist}";
             _isPaused = false;

@@ -16,7 +16,9 @@ public class WidgetTests
         string build = Path.Combine(Env.RepoRoot, "src", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name, "net48");
         string dir = Path.Combine(Path.GetTempPath(), "widget_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        foreach (var file in Directory.GetFiles(build)) File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        // The program and its libraries only: no session, settings or tokens from runs by hand.
+        foreach (var file in Directory.GetFiles(build).Where(f => f.EndsWith(".dll") || f.Contains(".exe")))
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
         int port = Env.FreePort();
         File.WriteAllText(Path.Combine(dir, "PulseTunes.config"), $"port={port}\n");
         byte[] cover = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3, 4, 5 };

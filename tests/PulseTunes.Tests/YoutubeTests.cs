@@ -137,6 +137,7 @@ public class YoutubeTests : IDisposable
     public async Task Requests_play_in_order_for_their_length_and_skip_advances_once()
     {
         var (player, backend) = await NewPlayer();
+        var before = TempFiles();
         foreach (var id in new[] { "fDLkDmWJ6Uu", "lBDdz1C5Jau", "2RJtBRnlWmT", "odJFCrnl2ed" })
             Assert.True((await backend.EnqueueAsync("https://www.youtube.com/watch?v=" + id)).ok);
         await Started(2);
@@ -147,7 +148,7 @@ public class YoutubeTests : IDisposable
         lock (_started) Assert.True(_started[1].At - _started[0].At >= TimeSpan.FromSeconds(3.9), "a 4 s track ended early");
         await Task.Delay(8000);
         Assert.Equal(4, Titles().Count);
-        Assert.True(await Env.WaitFor(() => Task.FromResult(TempFiles().Length == 0)));
+        Assert.True(await Env.WaitFor(() => Task.FromResult(TempFiles().Except(before).Count() == 0)));
     }
 
     [Fact]
@@ -202,13 +203,18 @@ public class YoutubeTests : IDisposable
     public async Task Shutdown_stops_playback_and_deletes_the_queued_files()
     {
         var (player, backend) = await NewPlayer();
+        var before = TempFiles();
         Assert.True((await backend.EnqueueAsync("https://www.youtube.com/watch?v=CPhDeOZIiBO")).ok);
         Assert.True((await backend.EnqueueAsync("https://www.youtube.com/watch?v=odJFCrnl2ed")).ok);
         await Started(1);
-        Assert.Equal(2, TempFiles().Length);
+        Assert.Equal(2, TempFiles().Except(before).Count());
+        await Settled(player);
         await OnUi(player.Shutdown);
-        Assert.Empty(TempFiles());
-        await Task.Delay(2000);
-        Assert.Single(Titles());
+        Assert.Empty(TempFiles().Except(before));
+
+        // Switching the backend away and back reuses the player: new requests play and advance.
+        Assert.True((await backend.EnqueueAsync("https://www.youtube.com/watch?v=fDLkDmWJ6Uu")).ok);
+        Assert.True((await backend.EnqueueAsync("https://www.youtube.com/watch?v=lBDdz1C5Jau")).ok);
+        Assert.Equal(new[] { "Lofi Study Session (Long Mix)", "Mountain Echo", "Sunrise Over Harbor Lights" }, await Started(3));
     }
 }
