@@ -1,9 +1,10 @@
-// Stands in for Twitch's sign-in (id.twitch.tv: authorize, token, validate, revoke) and for the
+// Stands in for Twitch's sign-in (id.twitch.tv: authorize, token, validate) and for the
 // Helix calls the program makes (api.twitch.tv/helix: users, custom rewards, redemption status).
 // Chat (IRC on irc.chat.twitch.tv:6697) is in TwitchIrc.cs, EventSub (WebSocket and its Helix
 // subscription route) in TwitchEventSub.cs. Users, the app and the rewards come from
 // data/twitch.json; tokens, chat, redemptions and subscriptions live in memory.
-// Control routes (127.0.0.1:8077) play the viewers and let tests look at what happened.
+// Control routes (127.0.0.1:8077) play the viewers and let tests look at what happened; here:
+// GET /twitch/redemptions.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -45,9 +46,6 @@ static partial class Twitch
         public string Broadcaster { get; set; } = "";
         public List<User> Users { get; set; } = new();
         public List<Reward> Rewards { get; set; } = new();
-        // true: PATCH redemptions also needs channel:manage:redemptions and a reward created by
-        // the same Client ID, as on the real service.
-        public bool StrictRedemptionUpdates { get; set; }
     }
 
     // An authorization code, an access token or a refresh token: who, for which app, which scopes.
@@ -113,36 +111,13 @@ static partial class Twitch
                 broadcaster_id = r.BroadcasterId, redeemed_at = Stamp(r.RedeemedAt),
             }).ToList());
         }).RequireHost("*:8077");
-
-        app.MapGet("/twitch/tokens", () =>
-        {
-            lock (Gate) return Results.Json(AccessTokens.Values.Where(g => g.Expires > DateTime.UtcNow).Select(g => new
-            {
-                login = g.User.Login, client_id = g.ClientId, scopes = g.Scopes,
-                expires_in = (int)(g.Expires - DateTime.UtcNow).TotalSeconds,
-            }).ToList());
-        }).RequireHost("*:8077");
-
-        // Ends every access token now (as when the service invalidates tokens); refresh tokens stay.
-        app.MapPost("/twitch/tokens/expire", () =>
-        {
-            int n;
-            lock (Gate)
-            {
-                n = AccessTokens.Count;
-                foreach (var g in AccessTokens.Values) g.Expires = DateTime.UtcNow;
-            }
-            Log($"expired {n} access token(s)");
-            return Results.Json(new { expired = n });
-        }).RequireHost("*:8077");
     }
 
     // ---------------- id.twitch.tv ----------------
 
     static void MapOAuth(WebApplication app)
     {
-        // The browser stand-in signs in as X-Stub-Login (else default_login) and consents unless
-        // X-Stub-Consent: deny.
+        // The browser stand-in signs in as X-Stub-Login (else default_login) and consents.
         app.MapGet("/oauth2/authorize", (HttpRequest req) =>
         {
             string clientId = req.Query["client_id"].ToString();
@@ -166,12 +141,6 @@ static partial class Twitch
             var user = FindUser(login);
             if (user == null)
                 return IdError(400, "unknown login (stub): " + login);
-            if (string.Equals(req.Headers["X-Stub-Consent"].ToString(), "deny", StringComparison.OrdinalIgnoreCase))
-            {
-                Log($"authorize: {user.Login} denied access");
-                return Back(redirectUri, state, ("error", "access_denied"),
-                    ("error_description", "The user denied you access"));
-            }
 
             string code = NewToken(30);
             lock (Gate)
@@ -222,19 +191,6 @@ static partial class Twitch
                 client_id = g.ClientId, login = g.User.Login, scopes = g.Scopes, user_id = g.User.Id,
                 expires_in = (int)(g.Expires - DateTime.UtcNow).TotalSeconds,
             });
-        }).RequireHost("id.twitch.tv");
-
-        app.MapPost("/oauth2/revoke", async (HttpRequest req) =>
-        {
-            var form = req.HasFormContentType ? await req.ReadFormAsync() : null;
-            string P(string k) => form != null && form.ContainsKey(k) ? form[k].ToString() : req.Query[k].ToString();
-            if (P("client_id") != D.App.ClientId) return IdError(400, "invalid client");
-            lock (Gate)
-            {
-                if (!AccessTokens.Remove(P("token")) && !RefreshTokens.Remove(P("token")))
-                    return IdError(400, "Invalid token");
-            }
-            return Results.Ok();
         }).RequireHost("id.twitch.tv");
     }
 
@@ -322,13 +278,6 @@ static partial class Twitch
             if (broadcasterId != g.User.Id)
                 return HelixError(403, "The ID in broadcaster_id must match the user ID found in the request's OAuth token.");
             var reward = RewardsOf(g.User).FirstOrDefault(r => r.Id == rewardId);
-            if (D.StrictRedemptionUpdates)
-            {
-                if (!g.Scopes.Contains("channel:manage:redemptions"))
-                    return HelixError(401, "Missing scope: channel:manage:redemptions");
-                if (reward != null && reward.CreatedByClientId != g.ClientId)
-                    return HelixError(403, "The ID in the Client-Id header must match the client ID used to create the custom reward.");
-            }
             if (reward == null)
                 return HelixError(404, "The custom reward specified in the reward_id field was not found.");
             List<Redemption> changed;

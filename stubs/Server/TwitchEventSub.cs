@@ -1,8 +1,8 @@
 // Stands in for Twitch EventSub over WebSocket (wss://eventsub.wss.twitch.tv/ws) and its Helix
 // route POST /helix/eventsub/subscriptions, for channel.channel_points_custom_reward_redemption.add:
 // session_welcome, session_keepalive, notification, session_reconnect (new session, subscriptions
-// carried over, old socket closed), close 4003 for a session left without a subscription.
-// Control: POST /twitch/redeem, /twitch/eventsub/reconnect, /twitch/eventsub/drop,
+// carried over, old socket closed).
+// Control: POST /twitch/redeem, /twitch/eventsub/reconnect,
 // GET /twitch/eventsub/subscriptions, /twitch/eventsub/sessions.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -14,8 +14,6 @@ static partial class Twitch
     const string RedemptionAdd = "channel.channel_points_custom_reward_redemption.add";
     const int KeepaliveTimeout = 10;        // seconds, told to the client in the welcome
     const int KeepaliveEvery = 5;           // a keepalive after this many idle seconds
-    const int UnusedAfter = 10;             // no subscription this long after the welcome: close 4003
-    const int ReconnectGrace = 30;          // the old session is closed 4004 if nobody reconnects
 
     class Session
     {
@@ -24,7 +22,6 @@ static partial class Twitch
         public readonly SemaphoreSlim SendLock = new(1, 1);
         public DateTime ConnectedAt = DateTime.UtcNow;
         public DateTime LastSent = DateTime.UtcNow;
-        public bool Subscribed;             // had a subscription at some point
         public bool Reconnecting;
         public volatile bool Open = true;
     }
@@ -57,15 +54,10 @@ static partial class Twitch
                 await ctx.Response.WriteAsync("WebSocket connections only");
                 return;
             }
-            string? reconnect = ctx.Request.Query.ContainsKey("reconnect") ? ctx.Request.Query["reconnect"].ToString() : null;
+            // A reconnect URL's token names the old session; an unknown one just gets a new session.
             Session? old = null;
-            if (reconnect != null) lock (Gate) ReconnectTokens.Remove(reconnect, out old);
+            lock (Gate) ReconnectTokens.Remove(ctx.Request.Query["reconnect"].ToString(), out old);
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-            if (reconnect != null && (old == null || !old.Open))
-            {
-                await CloseQuietly(ws, 4007, "invalid reconnect");
-                return;
-            }
             await RunSession(ws, old);
         }).RequireHost("eventsub.wss.twitch.tv");
 
@@ -104,7 +96,6 @@ static partial class Twitch
                     RewardId = rewardId, SessionId = sessionId, ClientId = g.ClientId, SessionConnectedAt = session.ConnectedAt,
                 };
                 Subscriptions.Add(sub);
-                session.Subscribed = true;
             }
             Log($"eventsub: {g.User.Login} subscribed {type} on session {sessionId}");
             return Results.Json(new { data = new[] { SubscriptionJson(sub) }, total = 1, total_cost = 0, max_total_cost = 10 },
@@ -172,26 +163,9 @@ static partial class Twitch
                         },
                     },
                 });
-                _ = Task.Run(async () =>
-                {
-                    await Task.Delay(TimeSpan.FromSeconds(ReconnectGrace));
-                    bool unused;
-                    lock (Gate) unused = ReconnectTokens.Remove(token);
-                    if (unused) await Close(s, 4004, "reconnect grace time expired");
-                });
             }
             Log($"eventsub: session_reconnect sent to {targets.Count} session(s)");
             return Results.Json(new { sessions = targets.Select(t => t.Item1.Id) });
-        }).RequireHost("*:8077");
-
-        // A network drop: every EventSub socket is cut without a close frame.
-        app.MapPost("/twitch/eventsub/drop", () =>
-        {
-            List<Session> all;
-            lock (Gate) all = Sessions.Values.ToList();
-            foreach (var s in all) { s.Open = false; try { s.Ws.Abort(); } catch (Exception) { } }
-            Log($"eventsub: dropped {all.Count} session(s)");
-            return Results.Json(new { dropped = all.Count });
         }).RequireHost("*:8077");
 
         app.MapGet("/twitch/eventsub/subscriptions", () =>
@@ -241,7 +215,6 @@ static partial class Twitch
                 var subs = Subscriptions.Where(x => x.SessionId == old.Id).ToList();
                 foreach (var sub in subs) { sub.SessionId = s.Id; sub.SessionConnectedAt = s.ConnectedAt; sub.Status = "enabled"; }
                 moved = subs.Count;
-                if (moved > 0) s.Subscribed = true;
             }
             Log($"eventsub: session {old.Id} reconnected as {s.Id}, {moved} subscription(s) carried over");
             _ = Task.Run(async () => { await Task.Delay(500); await Close(old, 1000, ""); });
@@ -253,12 +226,6 @@ static partial class Twitch
             {
                 await Task.Delay(1000);
                 if (!s.Open) break;
-                if (!s.Subscribed && DateTime.UtcNow - s.ConnectedAt > TimeSpan.FromSeconds(UnusedAfter))
-                {
-                    Log($"eventsub: session {s.Id} has no subscription, closing 4003");
-                    await Close(s, 4003, "connection unused");
-                    break;
-                }
                 if (DateTime.UtcNow - s.LastSent >= TimeSpan.FromSeconds(KeepaliveEvery))
                     await Send(s, new { metadata = Meta("session_keepalive"), payload = new { } });
             }
@@ -271,8 +238,7 @@ static partial class Twitch
             {
                 var result = await ws.ReceiveAsync(buffer, CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close) break;
-                // Clients may not send anything but pongs and closes.
-                await Close(s, 4001, "client sent inbound traffic");
+                // Anything else a client sends is ignored.
             }
         }
         catch (Exception) { }

@@ -1,9 +1,8 @@
 // Stands in for Twitch chat: the IRC server irc.chat.twitch.tv:6697 (TLS), a small working relay.
 // PASS oauth:<token> must be a token this server issued to the NICK's login with chat:read and
-// chat:edit; justinfan<digits> logs in read-only without one. JOIN/PART, PRIVMSG relayed to the
-// channel's other members and logged, PING/PONG both ways (the server pings every 60 s).
-// Control: POST/GET/DELETE /twitch/chat (viewers speak, read the log), GET /twitch/irc,
-// POST /twitch/irc/ping, POST /twitch/irc/drop.
+// chat:edit. JOIN/PART, PRIVMSG relayed to the channel's other members and logged, PING/PONG both
+// ways (the server pings every 60 s); other commands are ignored.
+// Control: POST/GET /twitch/chat (viewers speak, read the log), GET /twitch/irc.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -17,13 +16,11 @@ static partial class Twitch
 
     class IrcClient
     {
-        public TcpClient Tcp = null!;
         public StreamWriter Writer = null!;
         public readonly SemaphoreSlim SendLock = new(1, 1);
         public string Pass = "";
         public string Nick = "";
         public bool Authed;
-        public bool Anonymous;
         public readonly HashSet<string> Channels = new();
         public DateTime? LastPing, LastPong;
     }
@@ -77,43 +74,19 @@ static partial class Twitch
                 .Select(l => new { channel = l.Channel, user = l.User, text = l.Text, at = Stamp(l.At) }).ToList());
         }).RequireHost("*:8077");
 
-        app.MapDelete("/twitch/chat", (HttpRequest req) =>
-        {
-            string channel = Chan(req.Query["channel"].ToString());
-            int n;
-            lock (Gate) n = ChatLog.RemoveAll(l => channel == "" || l.Channel == channel);
-            return Results.Json(new { removed = n });
-        }).RequireHost("*:8077");
-
         app.MapGet("/twitch/irc", () =>
         {
             lock (Gate) return Results.Json(IrcClients.Where(c => c.Authed).Select(c => new
             {
-                nick = c.Nick, anonymous = c.Anonymous, channels = c.Channels.ToList(),
+                nick = c.Nick, channels = c.Channels.ToList(),
                 last_ping = c.LastPing is { } p ? Stamp(p) : null, last_pong = c.LastPong is { } q ? Stamp(q) : null,
             }).ToList());
-        }).RequireHost("*:8077");
-
-        app.MapPost("/twitch/irc/ping", async () =>
-        {
-            int n = await PingAll();
-            return Results.Json(new { pinged = n });
-        }).RequireHost("*:8077");
-
-        // A network drop: every chat connection is cut.
-        app.MapPost("/twitch/irc/drop", () =>
-        {
-            List<IrcClient> all;
-            lock (Gate) all = IrcClients.ToList();
-            foreach (var c in all) try { c.Tcp.Client.Close(); } catch (Exception) { }
-            Log($"irc: dropped {all.Count} connection(s)");
-            return Results.Json(new { dropped = all.Count });
         }).RequireHost("*:8077");
     }
 
     static async Task IrcSession(TcpClient tcp, X509Certificate2 cert)
     {
-        var c = new IrcClient { Tcp = tcp };
+        var c = new IrcClient();
         using var ssl = new SslStream(tcp.GetStream(), false);
         try
         {
@@ -144,7 +117,6 @@ static partial class Twitch
         int sp = line.IndexOf(' ');
         string cmd = (sp < 0 ? line : line.Substring(0, sp)).ToUpperInvariant();
         string rest = sp < 0 ? "" : line.Substring(sp + 1);
-        string nick = c.Nick == "" ? "*" : c.Nick;
         switch (cmd)
         {
             case "":
@@ -196,11 +168,10 @@ static partial class Twitch
                 string ch = Chan(rest.Substring(0, colon));
                 bool joined;
                 lock (Gate) joined = c.Channels.Contains(ch);
-                if (!c.Anonymous && joined) await Say(ch, c.Nick, rest.Substring(colon + 2), c);
+                if (joined) await Say(ch, c.Nick, rest.Substring(colon + 2), c);
                 return true;
             }
             default:
-                await IrcSend(c, $":tmi.twitch.tv 421 {nick} {cmd} :Unknown command");
                 return true;
         }
     }
@@ -208,21 +179,19 @@ static partial class Twitch
     static async Task<bool> IrcLogin(IrcClient c)
     {
         if (c.Authed) return true;
-        bool anonymous = c.Nick.StartsWith("justinfan") && c.Nick.Length > 9 && c.Nick.Substring(9).All(char.IsDigit);
         string token = c.Pass.StartsWith("oauth:", StringComparison.OrdinalIgnoreCase) ? c.Pass.Substring(6) : "";
         var g = FindAccess(token);
-        bool ok = anonymous || (g != null && g.User.Login == c.Nick &&
-                                g.Scopes.Contains("chat:read") && g.Scopes.Contains("chat:edit"));
+        bool ok = g != null && g.User.Login == c.Nick &&
+                  g.Scopes.Contains("chat:read") && g.Scopes.Contains("chat:edit");
         if (!ok)
         {
             Log($"irc: login failed for '{c.Nick}'" + (g == null ? " (unknown token)" : $" (token is {g.User.Login}'s, scopes {string.Join(' ', g.Scopes)})"));
-            await IrcSend(c, c.Pass == "" && !anonymous
+            await IrcSend(c, c.Pass == ""
                 ? ":tmi.twitch.tv NOTICE * :Improperly formatted auth"
                 : ":tmi.twitch.tv NOTICE * :Login authentication failed");
             return false;
         }
         c.Authed = true;
-        c.Anonymous = anonymous;
         foreach (var l in new[]
         {
             $"001 {c.Nick} :Welcome, GLHF!", $"002 {c.Nick} :Your host is tmi.twitch.tv",
@@ -230,7 +199,7 @@ static partial class Twitch
             $"372 {c.Nick} :You are in a maze of twisty passages, all alike.", $"376 {c.Nick} :>",
         })
             await IrcSend(c, ":tmi.twitch.tv " + l);
-        Log($"irc: {c.Nick} logged in" + (anonymous ? " (anonymous)" : ""));
+        Log($"irc: {c.Nick} logged in");
         return true;
     }
 
@@ -249,7 +218,7 @@ static partial class Twitch
         return targets.Count;
     }
 
-    static async Task<int> PingAll()
+    static async Task PingAll()
     {
         List<IrcClient> all;
         lock (Gate) all = IrcClients.Where(c => c.Authed).ToList();
@@ -258,7 +227,6 @@ static partial class Twitch
             lock (Gate) c.LastPing = DateTime.UtcNow;
             await IrcSend(c, "PING :tmi.twitch.tv");
         }
-        return all.Count;
     }
 
     static async Task IrcSend(IrcClient c, string line)

@@ -93,8 +93,7 @@ public class TwitchTests : IDisposable
     private static async Task SpotifyLink()
     {
         App.Set("_spotifyClientId", "test-spotify-client");
-        if (TokenStore.LoadRefreshToken() == null)
-            TokenStore.SaveRefreshToken((await SpotifyAuth.AuthorizeAsync("test-spotify-client", Env.FreePort()))!);
+        TokenStore.SaveRefreshToken((await SpotifyAuth.AuthorizeAsync("test-spotify-client", Env.FreePort()))!);
         SpotifyTokenCache.Clear();
     }
 
