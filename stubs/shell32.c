@@ -145,21 +145,3 @@ int execve(const char *path, char *const argv[], char *const envp[])
         return open_url(url, envp);
     return real(path, argv, envp);
 }
-
-int execv(const char *path, char *const argv[])
-{
-    REAL(execv);
-    const char *url = url_in_path(path);
-    if (url)
-        return open_url(url, environ);
-    return real(path, argv);
-}
-
-int execvp(const char *file, char *const argv[])
-{
-    REAL(execvp);
-    const char *url = url_in_path(file);
-    if (url)
-        return open_url(url, environ);
-    return real(file, argv);
-}

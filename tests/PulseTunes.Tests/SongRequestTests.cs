@@ -34,10 +34,11 @@ public class SongRequestTests : IDisposable
 
     private async Task<SongRequestService> Start(int cooldown, int maxQueue)
     {
-        if (!TwitchTokenStore.HasRole("bot")) await Link("bot", Bot);
+        await Link("bot", Bot);
         var creds = TwitchTokenStore.Load("bot")!;
         _chat = new TwitchChatClient();
         Assert.True(await _chat.ConnectAsync(Bot, "oauth:" + await TwitchTokenCache.GetAsync("bot", creds.ClientId, creds.ClientSecret), _channel));
+        await Joined(_channel);
         _service = new SongRequestService(_chat, _backend);
         _service.Configure(cooldown, maxQueue);
         return _service;

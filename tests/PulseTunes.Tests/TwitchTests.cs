@@ -42,6 +42,10 @@ public class TwitchTests : IDisposable
         finally { File.Delete(loginFile); }
     }
 
+    /// <summary>Waits until the chat server has the bot in the channel (JOIN follows the login reply).</summary>
+    internal static async Task Joined(string channel) =>
+        Assert.True(await Env.WaitFor(async () => (await Env.Control.GetStringAsync("twitch/irc")).Contains("\"" + channel + "\"")));
+
     internal static string Viewer() => "viewer" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
     internal static Task Say(string channel, string user, string text) =>
@@ -85,6 +89,7 @@ public class TwitchTests : IDisposable
         App.Set("_twitchRedemptionsEnabled", redemptions);
         App.Set("_twitchRewardId", SongReward);
         Assert.True(await App.CallAsync<bool>("ConnectTwitchAsync", Bot, Channel), App.Get<string>("_lastEventSubError"));
+        await Joined(Channel);
         if (redemptions)
             Assert.True(await Env.WaitFor(() => Task.FromResult(App.Get<TwitchEventSubClient?>("_eventSubClient")?.IsConnected == true)),
                 App.Get<string>("_lastEventSubError"));
@@ -176,6 +181,7 @@ public class TwitchTests : IDisposable
         Assert.True(await chat.ConnectAsync(Bot, "oauth:" + await TwitchTokenCache.GetAsync("bot", ClientId, Secret), "#Parse_Test "));
         var got = new TaskCompletionSource<(string, string)>();
         chat.OnMessage += (user, text) => got.TrySetResult((user, text));
+        await Joined("parse_test");
         await Say("parse_test", "lofi_lena", "hi :) there");
         await Task.WhenAny(got.Task, Task.Delay(30000));
         Assert.Equal(("lofi_lena", "hi :) there"), got.Task.Result);

@@ -115,6 +115,7 @@ public class YoutubeTests : IDisposable
         App.Set("_twitchMaxQueue", 10);
         App.Set("_ytBgEnabled", false);
         Assert.True(await OnUi(() => App.CallAsync<bool>("ConnectTwitchAsync", Bot, Channel)), App.Get<string>("_lastEventSubError"));
+        await Joined(Channel);
         var player = App.Get<YoutubePlayerForm>("_youtubePlayer");
         Watch(player);
 
