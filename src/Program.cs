@@ -1875,7 +1875,7 @@ namespace MusicNowPlaying
         {
             // Modal. Most controls write the static settings and SaveConfig right away; the
             // channel and bot names are saved only by Connect.
-            var dialog = new Form
+            using var dialog = new Form
             {
                 Text = "Twitch",
                 Width = 620,
@@ -2681,7 +2681,7 @@ namespace MusicNowPlaying
             // SpotifyOAuthPort.
             string redirectUri = $"http://127.0.0.1:{SpotifyOAuthPort}/callback";
 
-            var dialog = new Form
+            using var dialog = new Form
             {
                 Text = "Music Source",
                 Width = 580,
@@ -3148,7 +3148,7 @@ namespace MusicNowPlaying
         /// </summary>
         private static void ShowChangePortDialog()
         {
-            var dialog = new Form
+            using var dialog = new Form
             {
                 Text = "Change Port",
                 Width = 460,
@@ -3303,7 +3303,7 @@ namespace MusicNowPlaying
         /// </summary>
         private static void ShowUpdateAvailableDialog(string current, UpdateInfo info)
         {
-            var dialog = new Form
+            using var dialog = new Form
             {
                 Text = "Update Available",
                 Width = 480,
@@ -3474,7 +3474,7 @@ namespace MusicNowPlaying
         /// </summary>
         private static void ShowUpToDateDialog()
         {
-            var dialog = new Form
+            using var dialog = new Form
             {
                 Text = "Up to Date",
                 Width = 320,
@@ -3533,7 +3533,7 @@ namespace MusicNowPlaying
         /// </summary>
         private static void ShowUpdateFailedDialog()
         {
-            var dialog = new Form
+            using var dialog = new Form
             {
                 Text = "Check Failed",
                 Width = 320,
@@ -3592,7 +3592,7 @@ namespace MusicNowPlaying
         /// </summary>
         private static void ShowAboutPopup()
         {
-            var about = new Form
+            using var about = new Form
             {
                 Text = "About Pulse Tunes",
                 Width = 420,

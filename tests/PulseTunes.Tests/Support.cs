@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using MusicNowPlaying;
 using Xunit;
 
@@ -76,4 +77,44 @@ internal static class Env
         } while (!result.EndOfMessage);
         return sb.ToString();
     }
+}
+
+/// <summary>The program's UI thread, one for all tests: Mono's X11 driver does not take a second one well.</summary>
+internal static class Ui
+{
+    private static readonly Control Anchor = StartUiThread();
+
+    private static Control StartUiThread()
+    {
+        Control? anchor = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            anchor = new Control();
+            anchor.CreateControl();
+            App.Set("_uiThreadId", Thread.CurrentThread.ManagedThreadId);
+            App.Set("_uiAnchor", anchor);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        var uiReady = App.Get<object>("_uiReady");
+        uiReady.GetType().GetMethod("TrySetResult", Type.EmptyTypes)!.Invoke(uiReady, null);
+        return anchor!;
+    }
+
+    public static Task<T> OnUi<T>(Func<Task<T>> work)
+    {
+        var done = new TaskCompletionSource<T>();
+        Anchor.BeginInvoke(new Action(async () =>
+        {
+            try { done.SetResult(await work()); }
+            catch (Exception ex) { done.SetException(ex); }
+        }));
+        return done.Task;
+    }
+
+    public static Task OnUi(Action work) => OnUi(() => { work(); return Task.FromResult(0); });
 }

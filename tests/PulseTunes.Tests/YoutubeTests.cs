@@ -4,55 +4,21 @@ using System.Windows.Forms;
 using MusicNowPlaying;
 using Xunit;
 using static PulseTunes.Tests.TwitchTests;
+using static PulseTunes.Tests.Ui;
 
 namespace PulseTunes.Tests;
 
 /// <summary>
-/// YouTube requests played by the player window, on a UI thread of its own, against the YouTube
+/// YouTube requests played by the player window, on the tests' UI thread, against the YouTube
 /// replacement (tracks of a few seconds; the NAudio stand-in plays them in real time).
 /// </summary>
 public class YoutubeTests : IDisposable
 {
     private const string ChillMix = "https://www.youtube.com/playlist?list=PLpoevbLJoLoaeTOdoe5c3veGprQFnIiU7";
     private const string PrivateMix = "https://www.youtube.com/playlist?list=PLpmmICiBlrDp37eCZ32JgdPI1af7W2pkA";
-    private static readonly Control Anchor = StartUiThread();
     private readonly List<(string Title, string Artist, string? Art, TimeSpan At)> _started = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private YoutubePlayerForm? _player;
-
-    private static Control StartUiThread()
-    {
-        Control? anchor = null;
-        using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            anchor = new Control();
-            anchor.CreateControl();
-            App.Set("_uiThreadId", Thread.CurrentThread.ManagedThreadId);
-            App.Set("_uiAnchor", anchor);
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        var uiReady = App.Get<object>("_uiReady");
-        uiReady.GetType().GetMethod("TrySetResult", Type.EmptyTypes)!.Invoke(uiReady, null);
-        return anchor!;
-    }
-
-    private static Task<T> OnUi<T>(Func<Task<T>> work)
-    {
-        var done = new TaskCompletionSource<T>();
-        Anchor.BeginInvoke(new Action(async () =>
-        {
-            try { done.SetResult(await work()); }
-            catch (Exception ex) { done.SetException(ex); }
-        }));
-        return done.Task;
-    }
-
-    private static Task OnUi(Action work) => OnUi(() => { work(); return Task.FromResult(0); });
 
     private static Task CallOnUi(YoutubePlayerForm player, string method, params object[] args) =>
         OnUi(() => { var t = (Task)typeof(YoutubePlayerForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(player, args)!; return t.ContinueWith(_ => 0); });
