@@ -3524,6 +3524,7 @@ namespace MusicNowPlaying
             dialog.Controls.Add(icon);
             dialog.Controls.Add(message);
             dialog.Controls.Add(okBtn);
+            okBtn.BringToFront();
 
             dialog.ShowDialog();
         }
@@ -3583,6 +3584,7 @@ namespace MusicNowPlaying
             dialog.Controls.Add(icon);
             dialog.Controls.Add(message);
             dialog.Controls.Add(okBtn);
+            okBtn.BringToFront();
 
             dialog.ShowDialog();
         }
@@ -3648,6 +3650,7 @@ namespace MusicNowPlaying
             about.Controls.Add(titleLabel);
             about.Controls.Add(message);
             about.Controls.Add(okBtn);
+            okBtn.BringToFront();
 
             about.ShowDialog();
         }
