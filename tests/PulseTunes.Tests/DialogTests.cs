@@ -7,7 +7,7 @@ namespace PulseTunes.Tests;
 public class DialogTests
 {
     /// <summary>
-    /// Runs a dialog method on the UI thread, where a timer hands each visible form, newest first,
+    /// Runs a dialog method on the UI thread, where a timer hands each visible form
     /// to <paramref name="act"/>; returns the forms seen once the method has returned.
     /// </summary>
     private static async Task<List<Form>> Drive(string method, Action<Form> act)
@@ -18,7 +18,7 @@ public class DialogTests
             using var timer = new System.Windows.Forms.Timer { Interval = 300 };
             timer.Tick += (s, e) =>
             {
-                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible).Reverse().ToList())
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
                 {
                     if (!seen.Contains(form)) seen.Add(form);
                     act(form);
