@@ -3,7 +3,7 @@
  *
  * Why: Mono 6.8 cannot shell-execute a URL. It treats the URL as a program name, looks it up as
  * a file under the current directory and every PATH directory ("<dir>/https://host/..."),
- * with access(), stat() and lstat(), and on success fork()s and execve()s it; it also tries
+ * with access() and stat(), and on success fork()s and execve()s it; it also tries
  * xdg-open, but never gets to run it, so Process.Start throws "Cannot find the specified file".
  *
  * This LD_PRELOAD library answers those lookups for a path in which "http://" or "https://"
@@ -62,63 +62,11 @@ int access(const char *path, int mode)
     return real(path, mode);
 }
 
-int euidaccess(const char *path, int mode)
-{
-    REAL(euidaccess);
-    if (url_in_path(path))
-        return 0;
-    return real(path, mode);
-}
-
-int faccessat(int dirfd, const char *path, int mode, int flags)
-{
-    REAL(faccessat);
-    if (url_in_path(path))
-        return 0;
-    return real(dirfd, path, mode, flags);
-}
-
 int stat(const char *path, struct stat *st)
 {
     REAL(stat);
     if (url_in_path(path)) { fake_stat(st); return 0; }
     return real(path, st);
-}
-
-int lstat(const char *path, struct stat *st)
-{
-    REAL(lstat);
-    if (url_in_path(path)) { fake_stat(st); return 0; }
-    return real(path, st);
-}
-
-int stat64(const char *path, struct stat64 *st)
-{
-    REAL(stat64);
-    if (url_in_path(path)) { fake_stat((struct stat *)st); return 0; }
-    return real(path, st);
-}
-
-int lstat64(const char *path, struct stat64 *st)
-{
-    REAL(lstat64);
-    if (url_in_path(path)) { fake_stat((struct stat *)st); return 0; }
-    return real(path, st);
-}
-
-/* glibc < 2.33 style entry points, for binaries built against an older glibc. */
-int __xstat(int ver, const char *path, struct stat *st)
-{
-    REAL(__xstat);
-    if (url_in_path(path)) { fake_stat(st); return 0; }
-    return real(ver, path, st);
-}
-
-int __lxstat(int ver, const char *path, struct stat *st)
-{
-    REAL(__lxstat);
-    if (url_in_path(path)) { fake_stat(st); return 0; }
-    return real(ver, path, st);
 }
 
 /* exec of "<dir>/https://..." → execve($BROWSER, [$BROWSER, url], envp) */

@@ -5,7 +5,7 @@
  *
  * Mono 6.8 maps DllImport("user32.dll") by probing user32.dll, libuser32.dll.so, user32,
  * libuser32.so (on LD_LIBRARY_PATH, which stubs/env points at this library), and, with
- * CharSet.Auto (= Ansi on Linux), the entry points SendMessage then SendMessageA.
+ * CharSet.Auto (= Ansi on Linux), the entry point SendMessage first.
  * Built into stubs/.state/lib/libuser32.so by stubs/env.
  */
 #include <stdint.h>
@@ -14,14 +14,4 @@ intptr_t SendMessage(intptr_t hWnd, int msg, intptr_t wParam, void *lParam)
 {
     (void)hWnd; (void)msg; (void)wParam; (void)lParam;
     return 0;
-}
-
-intptr_t SendMessageA(intptr_t hWnd, int msg, intptr_t wParam, void *lParam)
-{
-    return SendMessage(hWnd, msg, wParam, lParam);
-}
-
-intptr_t SendMessageW(intptr_t hWnd, int msg, intptr_t wParam, void *lParam)
-{
-    return SendMessage(hWnd, msg, wParam, lParam);
 }
