@@ -15,7 +15,6 @@
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
-#include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -70,26 +69,18 @@ int stat(const char *path, struct stat *st)
 }
 
 /* exec of "<dir>/https://..." → execve($BROWSER, [$BROWSER, url], envp) */
-static int open_url(const char *url, char *const envp[])
+int execve(const char *path, char *const argv[], char *const envp[])
 {
-    static int (*real_execve)(const char *, char *const[], char *const[]);
-    if (!real_execve)
-        real_execve = dlsym(RTLD_NEXT, "execve");
+    REAL(execve);
+    const char *url = url_in_path(path);
+    if (!url)
+        return real(path, argv, envp);
     const char *browser = getenv("BROWSER");
     if (!browser || !*browser) {
         fprintf(stderr, "shell32 stand-in: BROWSER is not set, cannot open %s\n", url);
         errno = ENOENT;
         return -1;
     }
-    char *argv[] = { (char *)browser, (char *)url, NULL };
-    return real_execve(browser, argv, envp);
-}
-
-int execve(const char *path, char *const argv[], char *const envp[])
-{
-    REAL(execve);
-    const char *url = url_in_path(path);
-    if (url)
-        return open_url(url, envp);
-    return real(path, argv, envp);
+    char *browser_argv[] = { (char *)browser, (char *)url, NULL };
+    return real(browser, browser_argv, envp);
 }
