@@ -34,47 +34,56 @@ namespace MusicNowPlaying
                     "Spotify is not linked (or the token expired) — link Spotify again");
             }
 
-            var candidates = await SearchCandidatesAsync(accessToken, query);
-            if (candidates.Count == 0)
+            try
             {
-                return (false, "", "", "couldn't find that track");
+                var candidates = await SearchCandidatesAsync(accessToken, query);
+                if (candidates.Count == 0)
+                {
+                    return (false, "", "", "couldn't find that track");
+                }
+
+                // A non-empty list can still come back null when no candidate reaches the minimum
+                // score, so both checks are needed.
+                var best = PickBestCandidate(query, candidates);
+                if (best == null)
+                {
+                    return (false, "", "", "couldn't find that track");
+                }
+
+                // The track URI goes in as a query value, so it is escaped; its colons would otherwise
+                // be sent raw.
+                var endpoint = "https://api.spotify.com/v1/me/player/queue?uri=" +
+                               Uri.EscapeDataString(best.Uri);
+                using var queueRequest = new HttpRequestMessage(HttpMethod.Post, endpoint);
+                queueRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                using var queueResponse = await _http.SendAsync(queueRequest);
+
+                if (queueResponse.IsSuccessStatusCode)
+                {
+                    return (true, best.Name, best.ArtistName, "");
+                }
+
+                var queueErr = queueResponse.StatusCode switch
+                {
+                    HttpStatusCode.Forbidden =>
+                        "Spotify refused it (403) — check that the account has Premium",
+                    HttpStatusCode.NotFound =>
+                        "no active Spotify device was found — start playing something in Spotify",
+                    HttpStatusCode.Unauthorized =>
+                        "the Spotify login expired — link Spotify again",
+                    _ =>
+                        $"Spotify returned {(int)queueResponse.StatusCode} {queueResponse.ReasonPhrase}"
+                };
+                // Name and artist are returned even on failure so the caller can say which track could
+                // not be queued.
+                return (false, best.Name, best.ArtistName, $"couldn't queue it: {queueErr}");
             }
-
-            // A non-empty list can still come back null when no candidate reaches the minimum
-            // score, so both checks are needed.
-            var best = PickBestCandidate(query, candidates);
-            if (best == null)
+            // A network error or the 15 s timeout, while searching or queueing, also comes back
+            // in the error string.
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
-                return (false, "", "", "couldn't find that track");
+                return (false, "", "", "couldn't reach Spotify — try again in a moment");
             }
-
-            // The track URI goes in as a query value, so it is escaped; its colons would otherwise
-            // be sent raw.
-            var endpoint = "https://api.spotify.com/v1/me/player/queue?uri=" +
-                           Uri.EscapeDataString(best.Uri);
-            using var queueRequest = new HttpRequestMessage(HttpMethod.Post, endpoint);
-            queueRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-            using var queueResponse = await _http.SendAsync(queueRequest);
-
-            if (queueResponse.IsSuccessStatusCode)
-            {
-                return (true, best.Name, best.ArtistName, "");
-            }
-
-            var queueErr = queueResponse.StatusCode switch
-            {
-                HttpStatusCode.Forbidden =>
-                    "Spotify refused it (403) — check that the account has Premium",
-                HttpStatusCode.NotFound =>
-                    "no active Spotify device was found — start playing something in Spotify",
-                HttpStatusCode.Unauthorized =>
-                    "the Spotify login expired — link Spotify again",
-                _ =>
-                    $"Spotify returned {(int)queueResponse.StatusCode} {queueResponse.ReasonPhrase}"
-            };
-            // Name and artist are returned even on failure so the caller can say which track could
-            // not be queued.
-            return (false, best.Name, best.ArtistName, $"couldn't queue it: {queueErr}");
         }
 
         /// <summary>

@@ -283,7 +283,9 @@ namespace MusicNowPlaying
             catch (Exception ex)
             {
                 MessageBox.Show($"Could not play audio:\n{ex.Message}", "Playback Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                _suppressAutoAdvance = true; _isAdvancing = false; _ = PlayNextAsync(suppressStoppedEvent: true);
+                // Awaited, so the advance that called this clears the guard only once this one has
+                // finished.
+                _suppressAutoAdvance = true; _isAdvancing = false; await PlayNextAsync(suppressStoppedEvent: true);
             }
         }
 

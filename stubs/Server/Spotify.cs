@@ -1,7 +1,7 @@
 // Stand-in for Spotify: the accounts service (accounts.spotify.com: authorize with PKCE, token) and
 // the two Web API calls the program makes (api.spotify.com: track search over data/spotify-catalog.json,
 // add to the playback queue). Any client id is accepted; codes and tokens live in memory.
-// Control (port 8077): GET /spotify/queue, GET|POST /spotify/player {"active","premium"}.
+// Control (port 8077): GET /spotify/queue, GET|POST /spotify/player {"active","premium","down"}.
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -14,7 +14,7 @@ static class Spotify
     record Track(string Uri, string Name, string[] Artists, string Album, int Popularity);
     record Catalog(bool Premium, Track[] Tracks);
     record AuthCode(string ClientId, string RedirectUri, string Challenge, string Scope, DateTime Expires);
-    record PlayerFlags(bool? Active, bool? Premium);
+    record PlayerFlags(bool? Active, bool? Premium, bool? Down);
 
     public static void Map(WebApplication app, string dataDir, string stateDir, X509Certificate2 cert)
     {
@@ -25,7 +25,7 @@ static class Spotify
         var refreshTokens = new Dictionary<string, (string ClientId, string Scope)>();
         var accessTokens = new Dictionary<string, DateTime>();   // token → expiry (UTC)
         var queue = new List<string>();
-        bool active = true, premium = catalog.Premium;
+        bool active = true, premium = catalog.Premium, down = false;
 
         IResult OAuthError(string error, string description) =>
             Results.Json(new { error, error_description = description }, statusCode: 400);
@@ -43,6 +43,14 @@ static class Spotify
             }
             return Results.Json(new { access_token = access, token_type = "Bearer", expires_in = 3600,
                                       refresh_token = refreshToken, scope });
+        }
+
+        // While "down" is set, the Web API drops each connection unanswered (Spotify unreachable).
+        bool Dropped(HttpRequest req)
+        {
+            lock (gate) if (!down) return false;
+            req.HttpContext.Abort();
+            return true;
         }
 
         bool Authorized(HttpRequest req)
@@ -114,6 +122,7 @@ static class Spotify
         // ── api.spotify.com ──
         app.MapGet("/v1/search", (HttpRequest req) =>
         {
+            if (Dropped(req)) return Results.Empty;
             if (!Authorized(req)) return ApiError(401, "Invalid access token");
             string q = req.Query["q"].ToString(), type = req.Query["type"].ToString();
             if (q.Trim() == "") return ApiError(400, "No search query");
@@ -164,6 +173,7 @@ static class Spotify
 
         app.MapPost("/v1/me/player/queue", (HttpRequest req) =>
         {
+            if (Dropped(req)) return Results.Empty;
             if (!Authorized(req)) return ApiError(401, "Invalid access token");
             string uri = req.Query["uri"].ToString();
             if (!uri.StartsWith("spotify:track:") && !uri.StartsWith("spotify:episode:")) return ApiError(400, "Invalid base62 id");
@@ -178,14 +188,15 @@ static class Spotify
 
         // ── control (plain HTTP, 8077) ──
         app.MapGet("/spotify/queue", () => { lock (gate) return Results.Json(queue.ToArray()); }).RequireHost("*:8077");
-        app.MapGet("/spotify/player", () => { lock (gate) return Results.Json(new { active, premium }); }).RequireHost("*:8077");
+        app.MapGet("/spotify/player", () => { lock (gate) return Results.Json(new { active, premium, down }); }).RequireHost("*:8077");
         app.MapPost("/spotify/player", (PlayerFlags? flags) =>
         {
             lock (gate)
             {
                 active = flags?.Active ?? active;
                 premium = flags?.Premium ?? premium;
-                return Results.Json(new { active, premium });
+                down = flags?.Down ?? down;
+                return Results.Json(new { active, premium, down });
             }
         }).RequireHost("*:8077");
     }

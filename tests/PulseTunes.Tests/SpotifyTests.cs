@@ -13,7 +13,7 @@ public class SpotifyTests : IDisposable
     private const string NeverGonna = "spotify:track:4PTG3Z6ehGkBFwjybzWkR8";
     private static string? _refreshToken;
 
-    public void Dispose() => SetPlayer("{\"active\":true,\"premium\":true}").Wait();
+    public void Dispose() => SetPlayer("{\"active\":true,\"premium\":true,\"down\":false}").Wait();
 
     private static Task SetPlayer(string json) =>
         Env.Control.PostAsync("spotify/player", new StringContent(json, Encoding.UTF8, "application/json"));
@@ -87,6 +87,8 @@ public class SpotifyTests : IDisposable
         var refused = await SpotifyQueue.AddToQueueAsync(token, "never gonna give");
         Assert.Contains("Premium", refused.Error);
         Assert.Equal("Never Gonna Give You Up", refused.TrackName);
+        await SetPlayer("{\"down\":true}");
+        Assert.Contains("couldn't reach Spotify", (await SpotifyQueue.AddToQueueAsync(token, "never gonna give")).Error);
 
         Assert.Contains("not linked", (await SpotifyQueue.AddToQueueAsync("", "never gonna give")).Error);
         var unlinked = await new SpotifyBackend(() => Task.FromResult<string?>(null)).EnqueueAsync("never gonna give");

@@ -167,6 +167,30 @@ public class YoutubeTests : IDisposable
     }
 
     [Fact]
+    public async Task A_track_that_fails_to_open_is_skipped_and_the_advance_after_it_keeps_the_guard()
+    {
+        var (player, backend) = await NewPlayer();
+        var resolving = new TaskCompletionSource<bool>();
+        var release = new TaskCompletionSource<bool>();
+        player.ResolvePlaylist = async url => { resolving.TrySetResult(true); await release.Task; return await backend.ResolvePlaylistAsync(url); };
+        await OnUi(() => player.RestoreFallbackConfig(ChillMix, true));
+        await OnUi(() => player.Enqueue(Path.Combine(Path.GetTempPath(), "pulse_tunes_missing.mp4"), "Broken", "Nobody"));
+        // The user closes the error box; the player goes on to the background playlist.
+        Assert.True(await Env.WaitFor(() => OnUi(() =>
+        {
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Playback Error");
+            box?.Close();
+            return Task.FromResult(box != null);
+        })));
+        Assert.True(await Task.WhenAny(resolving.Task, Task.Delay(TimeSpan.FromSeconds(60))) == resolving.Task);
+
+        // A request arriving while that advance resolves the playlist waits for it.
+        Assert.True((await backend.EnqueueAsync("https://www.youtube.com/watch?v=odJFCrnl2ed")).ok);
+        release.SetResult(true);
+        Assert.Equal(new[] { "Broken", "Sunrise Over Harbor Lights", "Together Forever" }, await Started(3));
+    }
+
+    [Fact]
     public async Task Shutdown_stops_playback_and_deletes_the_queued_files()
     {
         var (player, backend) = await NewPlayer();
