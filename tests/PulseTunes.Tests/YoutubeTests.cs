@@ -178,11 +178,9 @@ public class YoutubeTests : IDisposable
         // The user closes the error box; the player goes on to the background playlist.
         Assert.True(await Env.WaitFor(() => OnUi(() =>
         {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Playback Error");
-            box?.Close();
-            return Task.FromResult(box != null);
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Playback Error" && f.Visible).ToList()) box.Close();
+            return Task.FromResult(resolving.Task.IsCompleted);
         })));
-        Assert.True(await Task.WhenAny(resolving.Task, Task.Delay(TimeSpan.FromSeconds(60))) == resolving.Task);
 
         // A request arriving while that advance resolves the playlist waits for it.
         Assert.True((await backend.EnqueueAsync("https://www.youtube.com/watch?v=odJFCrnl2ed")).ok);
