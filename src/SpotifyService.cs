@@ -82,7 +82,8 @@ namespace MusicNowPlaying
             // The reply is written before code and state are checked, so the browser tab gets an
             // answer whichever way the checks go.
             var response = context.Response;
-            var buffer   = Encoding.UTF8.GetBytes("<html><body style='font-family:sans-serif;text-align:center;padding-top:60px;background:#0a0a0f;color:#fff;'><h2>Pulse Tunes linked!</h2><p>You can close this tab.</p></body></html>");
+            var heading  = string.IsNullOrEmpty(code) || returnedState != state ? "Pulse Tunes was not linked." : "Pulse Tunes linked!";
+            var buffer   = Encoding.UTF8.GetBytes("<html><body style='font-family:sans-serif;text-align:center;padding-top:60px;background:#0a0a0f;color:#fff;'><h2>" + heading + "</h2><p>You can close this tab.</p></body></html>");
             response.ContentLength64 = buffer.Length;
             await response.OutputStream.WriteAsync(buffer, CancellationToken.None);
             response.Close();

@@ -19,6 +19,8 @@ namespace MusicNowPlaying
         private static string? _accessToken;
         private static long _expiresAtTicks;
         private static int _generation;
+        // Makes the generation check and the caching one step that Clear() cannot fall between.
+        private static readonly object _sync = new();
 
         public static async Task<string?> GetAsync(string clientId)
         {
@@ -49,12 +51,15 @@ namespace MusicNowPlaying
                     return null;
                 }
                 // Only cache the new token if no Clear() happened while it was being fetched.
-                if (generation == Interlocked.CompareExchange(ref _generation, 0, 0))
+                lock (_sync)
                 {
-                    // Cached for a fixed 55 minutes from now.
-                    Interlocked.Exchange(ref _expiresAtTicks,
-                        DateTime.UtcNow.AddMinutes(55).Ticks);
-                    _accessToken = fresh;
+                    if (generation == Interlocked.CompareExchange(ref _generation, 0, 0))
+                    {
+                        // Cached for a fixed 55 minutes from now.
+                        Interlocked.Exchange(ref _expiresAtTicks,
+                            DateTime.UtcNow.AddMinutes(55).Ticks);
+                        _accessToken = fresh;
+                    }
                 }
                 return fresh;
             }
@@ -69,9 +74,12 @@ namespace MusicNowPlaying
         {
             // Bumped first so an in-flight GetAsync sees the change; zeroed expiry makes any
             // cached token fail the time check.
-            Interlocked.Increment(ref _generation);
-            Interlocked.Exchange(ref _expiresAtTicks, 0);
-            _accessToken = null;
+            lock (_sync)
+            {
+                Interlocked.Increment(ref _generation);
+                Interlocked.Exchange(ref _expiresAtTicks, 0);
+                _accessToken = null;
+            }
         }
     }
 }

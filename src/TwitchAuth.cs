@@ -101,9 +101,11 @@ namespace MusicNowPlaying
             // The authorization code arrives as a query parameter on the localhost callback.
 
             var response = context.Response;
+            // The page says linked only when the callback carries what the checks below accept.
+            bool approved = string.IsNullOrEmpty(returnedError) && !string.IsNullOrEmpty(returnedCode) && returnedState == state;
             byte[] responseBytes = System.Text.Encoding.UTF8.GetBytes(
                 "<html><body style='font-family:sans-serif;text-align:center;padding-top:60px;" +
-                "background:#0a0a0f;color:#fff;'><h2>Twitch linked!</h2>" +
+                "background:#0a0a0f;color:#fff;'><h2>" + (approved ? "Twitch linked!" : "Twitch was not linked.") + "</h2>" +
                 "<p>You can close this tab.</p></body></html>");
             // Length is set before writing so the page is sent with a known size, not chunked.
             response.ContentLength64 = responseBytes.Length;

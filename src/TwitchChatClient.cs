@@ -234,6 +234,8 @@ namespace MusicNowPlaying
                 if (gen == _generation)
                 {
                     var wasConnected = _isConnected;
+                    // The dead transport is released before a reconnect replaces it.
+                    CloseTransport();
                     SetConnected(false);
                     // Reconnects only after a session that had reached connected; a failed attempt
                     // run by the supervisor returns false to it instead of starting a second

@@ -44,6 +44,8 @@ internal class TwitchEventSubClient : IDisposable
         string broadcasterUserId, string? rewardIdFilter = null,
         bool redemptionsEnabled = true)
     {
+        ClientWebSocket? ws = null;
+        CancellationTokenSource? cts = null;
         try
         {
             // Disconnect bumps the generation before anything else, so the read loop it ends sees
@@ -58,8 +60,8 @@ internal class TwitchEventSubClient : IDisposable
             _reconnectAttempt  = 0;
             // Claim a fresh generation so any older read loop stops owning the connection state.
             var gen  = Interlocked.Increment(ref _generation);
-            var ws   = new ClientWebSocket();
-            var cts  = new CancellationTokenSource();
+            ws   = new ClientWebSocket();
+            cts  = new CancellationTokenSource();
             // Only the 20 s timeout can end the handshake, because cts is not yet stored where
             // Disconnect can reach it.
             using (var to = CancellationTokenSource.CreateLinkedTokenSource(cts.Token))
@@ -78,6 +80,9 @@ internal class TwitchEventSubClient : IDisposable
         }
         catch (Exception ex)
         {
+            // The handshake failed, so the socket and token source were never stored.
+            try { cts?.Dispose(); } catch { }
+            try { ws?.Dispose(); } catch { }
             SetConnected(false);
             OnError?.Invoke($"WebSocket connect failed: {ex.Message}");
             return false;
@@ -100,6 +105,9 @@ internal class TwitchEventSubClient : IDisposable
         // EndOfMessage.
         var buffer = new byte[65536];
         var sb     = new StringBuilder();
+        // The decoder keeps a character split between two receives until its last bytes arrive.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars   = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         try
         {
             while (!ct.IsCancellationRequested && ws.State == WebSocketState.Open)
@@ -108,7 +116,7 @@ internal class TwitchEventSubClient : IDisposable
                                      .ConfigureAwait(false);
                 if (result.MessageType == WebSocketMessageType.Close) break;
 
-                sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0));
                 if (!result.EndOfMessage) continue;
 
                 var json = sb.ToString();
@@ -117,7 +125,11 @@ internal class TwitchEventSubClient : IDisposable
                 await ProcessMessageAsync(json, ct).ConfigureAwait(false);
             }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            // A cancelled token means Disconnect or a newer socket ended this loop on purpose.
+            if (!ct.IsCancellationRequested) OnError?.Invoke("EventSub connection error: " + ex.Message);
+        }
         finally
         {
             // Connection-changed only for *our* generation. If this task belongs to an older
@@ -157,8 +169,8 @@ internal class TwitchEventSubClient : IDisposable
                 if (deadGen != _generation || IsConnected) break;
 
                 var attempt = Interlocked.Increment(ref _reconnectAttempt);
-                // The counter is shared by all supervisors and reset only by ConnectAsync. After
-                // 20 attempts the loop ends without another message.
+                // The counter is shared by all supervisors and reset by ConnectAsync and by a
+                // successful subscription. After 20 attempts the loop ends without another message.
                 if (attempt > 20) break;
                 OnError?.Invoke($"EventSub connection lost — reconnecting (attempt {attempt})…");
                 try
@@ -192,6 +204,9 @@ internal class TwitchEventSubClient : IDisposable
             // Cancelling the previous token ends the old read loop. Its finally block then sees a
             // stale generation and stays quiet.
             try { _cts?.Cancel(); } catch { }
+            // The replaced socket and token source are released, as Disconnect does.
+            try { _cts?.Dispose(); } catch { }
+            try { _ws?.Dispose(); } catch { }
             var cts = new CancellationTokenSource();
             _ws = ws;
             _cts = cts;
@@ -304,6 +319,8 @@ internal class TwitchEventSubClient : IDisposable
             // the client connected.
             if (resp.IsSuccessStatusCode || resp.StatusCode == System.Net.HttpStatusCode.Conflict)
             {
+                // A session that is back gets the full budget for its next drop.
+                Interlocked.Exchange(ref _reconnectAttempt, 0);
                 SetConnected(true);
                 return true;
             }
@@ -395,6 +412,8 @@ internal class TwitchEventSubClient : IDisposable
     {
         var buffer = new byte[65536];
         var sb = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         using var to = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         // Every receive counts, partial frames included. A welcome split into five pieces would
         // therefore not be seen.
@@ -403,7 +422,7 @@ internal class TwitchEventSubClient : IDisposable
             var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), to.Token)
                                  .ConfigureAwait(false);
             if (result.MessageType == WebSocketMessageType.Close) return null;
-            sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0));
             if (!result.EndOfMessage) continue;
             var json = sb.ToString();
             sb.Clear();

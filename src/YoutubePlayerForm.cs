@@ -270,9 +270,10 @@ namespace MusicNowPlaying
                 _waveOut.PlaybackStopped += (s, e) =>
                 {
                     // The flag drops stop events raised while StopAndCleanup stops playback on
-                    // purpose. Only an undisturbed stop, such as the track ending, advances the
-                    // queue.
-                    if (_suppressAutoAdvance || _isShuttingDown) return;
+                    // purpose, and the sender check drops those delivered after it, from an output
+                    // already released. Only an undisturbed stop, such as the track ending,
+                    // advances the queue.
+                    if (_suppressAutoAdvance || _isShuttingDown || s != _waveOut) return;
                     // PlaybackStopped is raised off the UI thread, so the advance is posted back
                     // to it. Once the handle is gone, the track end is ignored.
                     try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => _ = PlayNextAsync())); } catch { }
