@@ -655,7 +655,7 @@ namespace MusicNowPlaying
         {
             try
             {
-                var twitchLines = new List<string>
+                var lines = new List<string>
                 {
                     $"port={_currentPort}",
                     $"spotify_client_id={_spotifyClientId}",
@@ -673,7 +673,7 @@ namespace MusicNowPlaying
                 };
                 // WriteAllLines replaces the whole file, so keys that are not in this list are
                 // dropped.
-                File.WriteAllLines(ConfigPath, twitchLines);
+                File.WriteAllLines(ConfigPath, lines);
             }
             catch
             {
@@ -1042,7 +1042,7 @@ namespace MusicNowPlaying
                     try { if (oldListener != null) { oldListener.Stop(); oldListener.Close(); } } catch { }
 
                     // Clients are bound to the old listener — drop them so they reconnect
-                    CloseAllClientsAsync("Port changed");
+                    CloseAllClients("Port changed");
 
                     // Clients are dropped so the overlay has to reconnect, on the new port once
                     // its URL is updated.
@@ -1143,7 +1143,7 @@ namespace MusicNowPlaying
         /// Remove then finds nothing. Each socket and SendLock may be disposed twice, here and in
         /// HandleClient's finally, which is why both places wrap Dispose in try.
         /// </summary>
-        private static void CloseAllClientsAsync(string reason)
+        private static void CloseAllClients(string reason)
         {
             List<OverlayClient> stale;
             lock (_clientsLock)
@@ -1263,8 +1263,8 @@ namespace MusicNowPlaying
             {
                 // The Unix-seconds query changes every second, so a cache keyed on the full URL
                 // cannot return a stale file.
-                string busted = $"?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
-                string json = await _httpClient.GetStringAsync(VersionCheckUrl + busted);
+                string cacheBuster = $"?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+                string json = await _httpClient.GetStringAsync(VersionCheckUrl + cacheBuster);
                 var info = JsonSerializer.Deserialize<UpdateInfo>(
                     json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -1363,7 +1363,7 @@ namespace MusicNowPlaying
                 }
 
                 // Clients are closed outside _serverLock, just as in ChangePort.
-                CloseAllClientsAsync("Server shutting down");
+                CloseAllClients("Server shutting down");
             }
             catch { }
         }
@@ -1772,7 +1772,7 @@ namespace MusicNowPlaying
             catch { }
             finally
             {
-                // Always removes and disposes, however the loop ended. After CloseAllClientsAsync
+                // Always removes and disposes, however the loop ended. After CloseAllClients
                 // the removal finds nothing.
                 lock (_clientsLock)
                 {
@@ -2655,14 +2655,14 @@ namespace MusicNowPlaying
                     login = await TwitchAuth.GetLoginAsync(cid, refreshed);
                 // If the login cannot be read, the role name (for example "bot") is stored and
                 // shown as the account name.
-                string? stick = login ?? role;
+                string accountName = login ?? role;
 
-                TwitchTokenStore.Save(role, stick, refresh, cid, secret);
+                TwitchTokenStore.Save(role, accountName, refresh, cid, secret);
                 TwitchTokenCache.Clear(role);
 
-                statusLabel.Text = "✅ " + roleDisplay + ": " + stick;
+                statusLabel.Text = "✅ " + roleDisplay + ": " + accountName;
                 statusLabel.ForeColor = Color.FromArgb(100, 220, 120);
-                System.Windows.Forms.MessageBox.Show(roleDisplay + " linked as '" + stick + "'!", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                System.Windows.Forms.MessageBox.Show(roleDisplay + " linked as '" + accountName + "'!", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
@@ -2918,10 +2918,10 @@ namespace MusicNowPlaying
                 linkBtn.Text = "Waiting…";
                 try
                 {
-                    var codeVerifier = await SpotifyAuth.AuthorizeAsync(id, SpotifyOAuthPort);
-                    if (codeVerifier != null)
+                    var refreshToken = await SpotifyAuth.AuthorizeAsync(id, SpotifyOAuthPort);
+                    if (refreshToken != null)
                     {
-                        TokenStore.SaveRefreshToken(codeVerifier);
+                        TokenStore.SaveRefreshToken(refreshToken);
                         SpotifyTokenCache.Clear();
                         statusLabel.Text = "✅ Spotify: Linked";
                         statusLabel.ForeColor = Color.FromArgb(100, 220, 120);
