@@ -420,18 +420,17 @@ namespace MusicNowPlaying
         // still appears.
         private static GlobalSystemMediaTransportControlsSessionManager? GetSessionManagerWithTimeout()
         {
-            // The task fills these captured locals. manager stays null on failure or timeout.
+            // The task fills this captured local. manager stays null on failure or timeout.
             GlobalSystemMediaTransportControlsSessionManager? manager = null;
-            Exception? failure = null;
             var task = Task.Run(async () =>
             {
                 try
                 {
                     manager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    failure = ex;
+                    // A failure just leaves the app without a session manager.
                 }
             });
 
@@ -442,7 +441,6 @@ namespace MusicNowPlaying
             if (!task.Wait(TimeSpan.FromSeconds(15)))
                 return null; // Windows never answered — the session watchdog retries later
 
-            _ = failure; // a failure just leaves the app without a session manager
             return manager;
         }
 
@@ -528,12 +526,8 @@ namespace MusicNowPlaying
             var ytBackend = new YoutubeBackend(player);
             _youtubeBackend = ytBackend;
             player.ResolvePlaylist = ytBackend.ResolvePlaylistAsync;
-            player.PrepareVideo = async (videoId) =>
-            {
-                // Only videoId is passed; the two empty strings fill the remaining parameters.
-                var (stream, title, artist, art) = await ytBackend.PrepareVideoAsync(videoId, "", "");
-                return (stream, title, artist, art);
-            };
+            // Only videoId is passed; the two empty strings fill the remaining parameters.
+            player.PrepareVideo = videoId => ytBackend.PrepareVideoAsync(videoId, "", "");
             player.ResolvePlayNowFromPlaylist = ytBackend.ResolvePlayNowFromPlaylistAsync;
             player.ResolvePlayNowFromSearch = ytBackend.ResolvePlayNowAsync;
             player.RestoreFallbackConfig(_ytBgPlaylist, _ytBgEnabled);
@@ -1738,8 +1732,7 @@ namespace MusicNowPlaying
                     isPlaying = _lastIsPlaying,
                     albumArt = _lastAlbumArtBase64
                 });
-                byte[] wb = Encoding.UTF8.GetBytes(welcome);
-                await SendToClientAsync(client, wb).ConfigureAwait(false);
+                await SendToClientAsync(client, Encoding.UTF8.GetBytes(welcome)).ConfigureAwait(false);
             }
             else
             {
