@@ -3260,7 +3260,7 @@ namespace MusicNowPlaying
                         {
                             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                             {
-                                FileName = $"https://drasato.example/tools/music-widget-settings/?port={_currentPort}",
+                                FileName = $"{SettingsPageUrl}?port={_currentPort}",
                                 UseShellExecute = true
                             });
                         }

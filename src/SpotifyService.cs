@@ -50,7 +50,7 @@ namespace MusicNowPlaying
                 ["scope"]                 = "user-modify-playback-state user-read-playback-state",
             };
             var qs      = string.Join("&", query.Select(kv => kv.Key + "=" + Uri.EscapeDataString(kv.Value)));
-            var authUrl = "https://accounts.spotify.com/authorize?" + qs;
+            var authUrl = AuthUrl + "?" + qs;
 
             using var listener = new HttpListener();
             // The listener is started before the browser opens, so the callback cannot arrive
