@@ -79,17 +79,18 @@ namespace MusicNowPlaying
             var code          = context.Request.QueryString["code"];
             var returnedState = context.Request.QueryString["state"];
 
-            // The reply is written before code and state are checked, so the browser tab gets an
-            // answer whichever way the checks go.
+            // The reply is written before a failed code or state check returns, so the browser tab
+            // gets an answer whichever way the checks go.
             var response = context.Response;
-            var heading  = string.IsNullOrEmpty(code) || returnedState != state ? "Pulse Tunes was not linked." : "Pulse Tunes linked!";
+            var linked   = !string.IsNullOrEmpty(code) && returnedState == state;
+            var heading  = linked ? "Pulse Tunes linked!" : "Pulse Tunes was not linked.";
             var buffer   = Encoding.UTF8.GetBytes("<html><body style='font-family:sans-serif;text-align:center;padding-top:60px;background:#0a0a0f;color:#fff;'><h2>" + heading + "</h2><p>You can close this tab.</p></body></html>");
             response.ContentLength64 = buffer.Length;
             await response.OutputStream.WriteAsync(buffer, CancellationToken.None);
             response.Close();
             listener.Stop();
 
-            if (string.IsNullOrEmpty(code) || returnedState != state) return null;
+            if (!linked) return null;
 
             var body = new System.Collections.Generic.Dictionary<string, string>
             {
